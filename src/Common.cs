@@ -89,11 +89,13 @@ namespace SydeRio
         }
 
         /// <summary>
-        /// Reads the user name of the physical console session. Whatever happens inside the try,
-        /// both outputs end up empty and the method returns true.
+        /// Reads the user name of the physical console session. The password output is always
+        /// empty; on failure the user name is empty too and the method returns false.
         /// </summary>
         public static bool GetLoggedInUserDomain(out string username, out string password)
         {
+            username = "";
+            password = "";
             try
             {
                 uint sessionId = WTSGetActiveConsoleSessionId();
@@ -107,23 +109,26 @@ namespace SydeRio
 
                 IntPtr pUser = IntPtr.Zero;
                 uint bytesReturned = 0;
-                PInvoke.WTSQuerySessionInformation(IntPtr.Zero, sessionId, PInvoke.WTS_INFO_CLASS.WTSUserName, out pUser, out bytesReturned);
+                if (!PInvoke.WTSQuerySessionInformation(IntPtr.Zero, sessionId, PInvoke.WTS_INFO_CLASS.WTSUserName, out pUser, out bytesReturned))
+                {
+                    throw new System.ComponentModel.Win32Exception();
+                }
 
-                username = Marshal.PtrToStringUni(pUser);
-                string username2 = Marshal.PtrToStringBSTR(pUser);
+                // The declaration binds the ANSI entry point, so the buffer holds ANSI text.
+                username = Marshal.PtrToStringAnsi(pUser);
+                string username2 = Marshal.PtrToStringAnsi(pUser);
+                PInvoke.WTSFreeMemory(pUser);
             }
             catch (NullReferenceException)
             {
                 Log.Write($"Null reference exception");
+                return false;
             }
             catch (Exception E)
             {
                 Log.Write($"Exception {E}");
+                return false;
             }
-            // These assignments run after the try and catch on every path, so they replace any
-            // value read above.
-            username = "";
-            password = "";
             return true;
         }
     }

@@ -123,6 +123,7 @@ namespace SydeRio
 
             this.testWindowsCredentialProvider = testWindowsCredentialProvider;
             this.usageScenario = usageScenario;
+            this.prevUsageScenario = usageScenario;
             Log.Write(string.Format("Inside WindowsCredentialProviderTile const and usage scenario is {0}.", usageScenario));
 
             if (this.usageScenario == _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_CHANGE_PASSWORD)
@@ -224,8 +225,8 @@ namespace SydeRio
             if (pcpce != null)
             {
                 credentialProviderCredentialEvents = pcpce;
-                // This AddRef is paired with the Release in UnAdvise.
-                Marshal.AddRef(Marshal.GetIUnknownForObject(pcpce));
+                // GetIUnknownForObject adds the reference that UnAdvise releases.
+                Marshal.GetIUnknownForObject(pcpce);
             }
 
             return NativeMethods.S_OK;
@@ -237,7 +238,10 @@ namespace SydeRio
 
             if (credentialProviderCredentialEvents != null)
             {
-                Marshal.Release(Marshal.GetIUnknownForObject(credentialProviderCredentialEvents));
+                // Once for the reference taken here and once for the one taken in Advise.
+                IntPtr unknown = Marshal.GetIUnknownForObject(credentialProviderCredentialEvents);
+                Marshal.Release(unknown);
+                Marshal.Release(unknown);
                 credentialProviderCredentialEvents = null;
             }
 
@@ -245,6 +249,7 @@ namespace SydeRio
             {
                 val.Dispose();
             }
+            fields.Clear();
 
             // After this, GetSerialization no longer takes the remote path.
             userPtr = IntPtr.Zero;
@@ -501,6 +506,7 @@ namespace SydeRio
                             nativeResult = PInvoke.KerbInteractiveUnlockLogonPack(kiul,
                                 ref pcpcs.rgbSerialization,
                                 ref pcpcs.cbSerialization);
+                            Marshal.ZeroFreeCoTaskMemUnicode(protectedPwd);
 
                             Log.Write("After KerbInteractiveUnlockLogonPack");
 
@@ -640,7 +646,7 @@ namespace SydeRio
                     try
                     {
                         // Save Old password
-                        this.oldPassword = password;
+                        this.oldPassword = password.Copy();
 
                         // Pack credentials inside KERB_INTERACTIVE_UNLOCK_LOGON
                         int size = 0;
@@ -660,7 +666,11 @@ namespace SydeRio
                             Marshal.FreeCoTaskMem(outCredBuffer);
                             outCredBuffer = Marshal.AllocCoTaskMem(size);
 
-                            if (PInvoke.CredPackAuthenticationBuffer(0, unsafeUsernameWithDomainPtr, unsafePasswordPtr, outCredBuffer, ref size))
+                            bool packed = PInvoke.CredPackAuthenticationBuffer(0, unsafeUsernameWithDomainPtr, unsafePasswordPtr, outCredBuffer, ref size);
+                            Marshal.ZeroFreeCoTaskMemUnicode(unsafeUsernameWithDomainPtr);
+                            Marshal.ZeroFreeCoTaskMemUnicode(unsafePasswordPtr);
+
+                            if (packed)
                             {
                                 ppszOptionalStatusText = string.Empty;
                                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
@@ -729,7 +739,7 @@ namespace SydeRio
                         IntPtr protectedPassword = IntPtr.Zero;
 
                         // Save Old password
-                        this.oldPassword = password;
+                        this.oldPassword = password.Copy();
 
                         nativeResult  = PInvoke.ProtectIfNecessaryAndCopyPassword(unsafePassword, _CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_UNLOCK_WORKSTATION, ref protectedPassword);
 
@@ -744,6 +754,10 @@ namespace SydeRio
                             nativeResult = PInvoke.KerbInteractiveUnlockLogonPack(kiul,
                                 ref pcpcs.rgbSerialization,
                                 ref pcpcs.cbSerialization);
+                            Marshal.FreeHGlobal(unsafeDomainPtr);
+                            Marshal.ZeroFreeGlobalAllocUnicode(unsafeUsername);
+                            Marshal.ZeroFreeGlobalAllocUnicode(unsafePassword);
+                            Marshal.ZeroFreeCoTaskMemUnicode(protectedPassword);
 
                             Log.Write("After KerbInteractiveUnlockLogonPack");
 
@@ -857,15 +871,16 @@ namespace SydeRio
                                 Log.Write("RetrieveNegotiateAuthPackage success");
                                 pcpcs.clsidCredentialProvider = Guid.Parse("3008F6BE-7E2B-4355-8FAE-B4632FCD9169");
                                 pcpcs.ulAuthenticationPackage = authPackage;
-                                pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
+                                pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_FINISHED;
                                 ppszOptionalStatusText = string.Empty;
                                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
 
                                 Log.Write(string.Format("Setting usage scenario back to {0}", this.prevUsageScenario));
                                 System.Windows.MessageBox.Show("Password succesfully reset. Please login with your new credentials.");
-                                // The scenario goes back to the one saved in ReportResult, so the
-                                // next submit signs in with the new password. No serialization
-                                // buffer is attached in this branch.
+                                // The scenario goes back to the one saved in ReportResult, or to
+                                // the one the tile was created for, so the next submit signs in
+                                // with the new password. The password is changed already, so no
+                                // credential is returned in this branch.
                                 this.usageScenario = this.prevUsageScenario;
 
                                 return NativeMethods.S_OK;
@@ -898,6 +913,11 @@ namespace SydeRio
             catch (Exception e)
             {
                 Log.Write(String.Format("Exception {0}", e));
+                pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_NOT_FINISHED;
+                pcpcs = new _CREDENTIAL_PROVIDER_CREDENTIAL_SERIALIZATION();
+                ppszOptionalStatusText = "Failed to pack credentials";
+                pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_ERROR;
+                return NativeMethods.E_FAIL;
             }
 
             // Default behaviour
@@ -1107,9 +1127,10 @@ namespace SydeRio
         {
             string usernameNormalString = username.ToNormalString();
 
-            // Input without a backslash, including "bob@corp", gets the looked-up domain prefixed,
-            // giving "<domain>\bob@corp". If the lookup returns "", the input is used alone.
-            if (usernameNormalString.Contains("\\"))
+            // Input without a backslash or an "@" gets the looked-up domain prefixed, giving
+            // "<domain>\bob"; "bob@corp" is kept as it is. If the lookup returns "", the input is
+            // used alone.
+            if (usernameNormalString.Contains("\\") || usernameNormalString.Contains("@"))
             {
                 // domain + username is already provided by the user as input (ex: The predominant format is DomainName\UserName or UserName@DomainName.
                 // Ref - https://msdn.microsoft.com/en-us/library/windows/desktop/bb736357(v=vs.85).aspx
@@ -1200,6 +1221,7 @@ namespace SydeRio
                 {
                     result1 = wkSTA_INFO_100.computer_name;
                 }
+                PInvoke.NetApiBufferFree(bufPtr);
                 Log.Write("wksta_info local system lookup: " + result1);
             }
 

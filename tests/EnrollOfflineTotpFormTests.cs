@@ -92,6 +92,20 @@ namespace SydeRio.Tests
             form.Dispose();
         }
 
+        [Fact]
+        public void DialogOpensWithoutATenantName()
+        {
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Constants.RegistryPath, true))
+            {
+                key.DeleteValue("tenantName");
+            }
+
+            var form = Open(out Uri url);
+
+            Assert.Equal("otpauth://totp/dave", url.GetLeftPart(UriPartial.Path));
+            form.Dispose();
+        }
+
         [Theory]
         [InlineData(95)]
         [InlineData(-95)]

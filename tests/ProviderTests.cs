@@ -136,6 +136,24 @@ namespace SydeRio.Tests
             Assert.Equal(new[] { "CORP", "erin", "s3cret!" }, new[] { Remote("domPtr"), Remote("userPtr"), Remote("passPtr") });
         }
 
+        [Fact]
+        public void QualifiedUserNamesGetNoLookedUpDomain()
+        {
+            var tile = Tile(Provider(_CREDENTIAL_PROVIDER_USAGE_SCENARIO.CPUS_LOGON));
+            string Qualified(string typed)
+            {
+                var input = new System.Security.SecureString();
+                typed.ToList().ForEach(input.AppendChar);
+                var result = (System.Security.SecureString)typeof(WindowsCredentialProviderTile)
+                    .GetMethod("processUsernameWithDomain", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(tile, new object[] { input });
+                return CryptoUtil.ToNormalString(result);
+            }
+
+            Assert.Equal("bob@corp.example", Qualified("bob@corp.example"));
+            Assert.Equal(Environment.MachineName + "\\bob", Qualified(".\\bob"));
+        }
+
         private class RecordingEvents : ICredentialProviderCredentialEvents
         {
             public readonly List<string> Calls = new List<string>();

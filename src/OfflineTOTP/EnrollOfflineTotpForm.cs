@@ -35,7 +35,7 @@ namespace SydeRio.OfflineTOTP
         {
             Log.Write("generating qr code");
 
-            string tenantName = CalbeTorConfig.GetStringRegistryValue("tenantName", null);
+            string tenantName = CalbeTorConfig.GetStringRegistryValue("tenantName", null) ?? string.Empty;
 
             //max length for all these params
             int maxTenantLen = 50;
