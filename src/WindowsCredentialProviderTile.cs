@@ -25,7 +25,7 @@ namespace SydeRio
     /// method below, so the descriptors and those checks must change together.
     /// </summary>
     [ClassInterface(ClassInterfaceType.None)]
-    [Guid("EE348994-C9E4-420B-A3D1-95DBE17D259B")]
+    [Guid(Constants.CredentialProviderTileUID)]
     [ComVisible(true)]
     public sealed class WindowsCredentialProviderTile : IWindowsCredentialProviderTile, ICredentialProviderCredential
     {
@@ -520,7 +520,7 @@ namespace SydeRio
                                     pcpcs.ulAuthenticationPackage = authPackage;
                                     // The same CLSID is reported in every branch that returns a
                                     // credential.
-                                    pcpcs.clsidCredentialProvider = Guid.Parse("3008F6BE-7E2B-4355-8FAE-B4632FCD9169");
+                                    pcpcs.clsidCredentialProvider = Guid.Parse(Constants.CredentialProviderUID);
                                     pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
                                     ppszOptionalStatusText = string.Empty;
                                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
@@ -675,7 +675,7 @@ namespace SydeRio
                                 ppszOptionalStatusText = string.Empty;
                                 pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
 
-                                pcpcs.clsidCredentialProvider = Guid.Parse("3008F6BE-7E2B-4355-8FAE-B4632FCD9169");
+                                pcpcs.clsidCredentialProvider = Guid.Parse(Constants.CredentialProviderUID);
                                 // The CoTaskMem buffer is handed to the caller through the
                                 // serialization.
                                 pcpcs.rgbSerialization = outCredBuffer;
@@ -769,7 +769,7 @@ namespace SydeRio
                                 if (NativeMethods.SUCCESS == nativeResult)
                                 {
                                     pcpcs.ulAuthenticationPackage = authPackage;
-                                    pcpcs.clsidCredentialProvider = Guid.Parse("3008F6BE-7E2B-4355-8FAE-B4632FCD9169");
+                                    pcpcs.clsidCredentialProvider = Guid.Parse(Constants.CredentialProviderUID);
                                     pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_RETURN_CREDENTIAL_FINISHED;
                                     ppszOptionalStatusText = string.Empty;
                                     pcpsiOptionalStatusIcon = _CREDENTIAL_PROVIDER_STATUS_ICON.CPSI_SUCCESS;
@@ -869,7 +869,7 @@ namespace SydeRio
                             if (nativeResult == NativeMethods.SUCCESS)
                             {
                                 Log.Write("RetrieveNegotiateAuthPackage success");
-                                pcpcs.clsidCredentialProvider = Guid.Parse("3008F6BE-7E2B-4355-8FAE-B4632FCD9169");
+                                pcpcs.clsidCredentialProvider = Guid.Parse(Constants.CredentialProviderUID);
                                 pcpcs.ulAuthenticationPackage = authPackage;
                                 pcpgsr = _CREDENTIAL_PROVIDER_GET_SERIALIZATION_RESPONSE.CPGSR_NO_CREDENTIAL_FINISHED;
                                 ppszOptionalStatusText = string.Empty;
