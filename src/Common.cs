@@ -116,7 +116,6 @@ namespace SydeRio
 
                 // The declaration binds the ANSI entry point, so the buffer holds ANSI text.
                 username = Marshal.PtrToStringAnsi(pUser);
-                string username2 = Marshal.PtrToStringAnsi(pUser);
                 PInvoke.WTSFreeMemory(pUser);
             }
             catch (NullReferenceException)
@@ -159,8 +158,7 @@ namespace SydeRio
         public static string SignPayload(string payload, string signingKey)
         {
             byte[] signature = SignPayload(Encoding.ASCII.GetBytes(payload), Encoding.ASCII.GetBytes(signingKey));
-            var hash = ByteArrayToHexString(signature);
-            return hash;
+            return ByteArrayToHexString(signature);
         }
 
         /// <summary>

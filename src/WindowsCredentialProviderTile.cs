@@ -387,8 +387,6 @@ namespace SydeRio
                 pdwAdjacentTo = 0;
                 return NativeMethods.E_NOTIMPL;
             }
-            var _ = CredentialProviderFieldDescriptorList.First(fieldSearchFunction);
-
             // The submit button sits after the last input: field 3 normally, and the confirm field
             // in change-password.
             pdwAdjacentTo = 3;
@@ -408,8 +406,6 @@ namespace SydeRio
                 pdwSelectedItem = 0;
                 return NativeMethods.E_NOTIMPL;
             }
-            var _cpfd = CredentialProviderFieldDescriptorList.First(fieldSearchFunction);
-
             pcItems = 0;
             pdwSelectedItem = 0;
 
@@ -489,7 +485,7 @@ namespace SydeRio
                     // continue CredSSP flow
                     try
                     {
-                        IntPtr protectedPwd = IntPtr.Zero, unusedSecurityDescriptor = IntPtr.Zero;
+                        IntPtr protectedPwd = IntPtr.Zero;
                         // Only the protected copy is packed. The scenario decides whether
                         // protection is applied.
                         nativeResult = PInvoke.ProtectIfNecessaryAndCopyPassword(passPtr, this.usageScenario, ref protectedPwd);
@@ -561,7 +557,7 @@ namespace SydeRio
                 }
 
                 SecureString username = new SecureString();
-                SecureString password = new SecureString();
+                SecureString password;
 
                 // get password
                 fields.TryGetValue(3, out password);
@@ -823,8 +819,8 @@ namespace SydeRio
                             // field 3 holds the new password.
                             if (this.oldPassword == null)
                             {
-                                SecureString newPassword1 = new SecureString();
-                                SecureString newPassword2 = new SecureString();
+                                SecureString newPassword1;
+                                SecureString newPassword2;
                                 fields.TryGetValue(5, out newPassword1);
                                 fields.TryGetValue(6, out newPassword2);
 
@@ -1095,9 +1091,8 @@ namespace SydeRio
 
         private bool runMfaAuthentication(string username, _CREDENTIAL_PROVIDER_USAGE_SCENARIO usageScenario)
         {
-            MfaClient mfaclient = MfaClient.getInstance();
             // The shared client instance is used with the bare user name and the current scenario.
-            return mfaclient.runLorvetecMfaAuthentication(username, usageScenario);
+            return MfaClient.getInstance().runLorvetecMfaAuthentication(username, usageScenario);
         }
 
         public static string GetDefaultDomain()
@@ -1105,7 +1100,7 @@ namespace SydeRio
             Log.Write("Retrieve the default domain for the currently logged in user");
 
             //Retrieve the local domain
-            IntPtr PtrInfo = new IntPtr();
+            IntPtr PtrInfo;
             string domain = "";
 
             // This returns the logon domain of the current workstation user, or "" if the call
@@ -1200,7 +1195,7 @@ namespace SydeRio
             var result1 = "";
 
             StringBuilder sb = new StringBuilder(260);
-            var nSize = (uint)260;
+            uint nSize = 260;
             // nSize is the buffer capacity going in and the length written coming out. On a
             // machine without a DNS domain the result is empty and the computer name below is used
             // instead.
@@ -1212,7 +1207,6 @@ namespace SydeRio
 
             IntPtr bufPtr;
             var wkiResult = PInvoke.NetWkstaGetInfo(null, 100, out bufPtr);
-            int bytesRequired = Marshal.SizeOf(typeof(PInvoke.WKSTA_INFO_100));
             if (wkiResult == 0)
             {
                 PInvoke.WKSTA_INFO_100 wkSTA_INFO_100 = (PInvoke.WKSTA_INFO_100)Marshal.PtrToStructure(bufPtr, typeof(PInvoke.WKSTA_INFO_100));
