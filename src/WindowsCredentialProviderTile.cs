@@ -37,7 +37,7 @@ namespace SydeRio
         static bool is_user_empty = false;
         public List<_CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR> CredentialProviderFieldDescriptorList;
 
-        private readonly WindowsCredentialProvider testWindowsCredentialProvider;
+        private readonly WindowsCredentialProvider credentialProvider;
         public _CREDENTIAL_PROVIDER_USAGE_SCENARIO usageScenario;
         private _CREDENTIAL_PROVIDER_USAGE_SCENARIO prevUsageScenario;
         private ICredentialProviderCredentialEvents credentialProviderCredentialEvents;
@@ -83,7 +83,7 @@ namespace SydeRio
             }
         }
 
-        public WindowsCredentialProviderTile(WindowsCredentialProvider testWindowsCredentialProvider, _CREDENTIAL_PROVIDER_USAGE_SCENARIO usageScenario)
+        public WindowsCredentialProviderTile(WindowsCredentialProvider credentialProvider, _CREDENTIAL_PROVIDER_USAGE_SCENARIO usageScenario)
         {
             CredentialProviderFieldDescriptorList = new List<_CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR>();
             _CREDENTIAL_PROVIDER_FIELD_DESCRIPTOR credentialProviderFieldDescriptor;
@@ -121,7 +121,7 @@ namespace SydeRio
 
             fields = new Dictionary<uint, SecureString>();
 
-            this.testWindowsCredentialProvider = testWindowsCredentialProvider;
+            this.credentialProvider = credentialProvider;
             this.usageScenario = usageScenario;
             this.prevUsageScenario = usageScenario;
             Log.Write(string.Format("Inside WindowsCredentialProviderTile const and usage scenario is {0}.", usageScenario));
@@ -170,7 +170,7 @@ namespace SydeRio
         /**
          * Constructor for Remote CPU_LOGON scenario
          */
-        public WindowsCredentialProviderTile(WindowsCredentialProvider testWindowsCredentialProvider, _CREDENTIAL_PROVIDER_USAGE_SCENARIO usageScenario, IntPtr dPtr, IntPtr uPtr, IntPtr pPtr)
+        public WindowsCredentialProviderTile(WindowsCredentialProvider credentialProvider, _CREDENTIAL_PROVIDER_USAGE_SCENARIO usageScenario, IntPtr dPtr, IntPtr uPtr, IntPtr pPtr)
         {
             // The remote layout is always the logon layout, whatever the scenario, with no
             // change-password fields.
@@ -211,7 +211,7 @@ namespace SydeRio
             });
 
             fields = new Dictionary<uint, SecureString>();
-            this.testWindowsCredentialProvider = testWindowsCredentialProvider;
+            this.credentialProvider = credentialProvider;
             this.usageScenario = usageScenario;
             this.domPtr = dPtr;
             this.userPtr = uPtr;
@@ -802,7 +802,7 @@ namespace SydeRio
                     Log.Write(string.Format("Inside GetSerialization -> Usage Scenario : CPUS_CHANGE_PASSWORD"));
                     try
                     {
-                        string domain1 = getDomain(username);
+                        string domain = getDomain(username);
                         SecureString usernameAfterProcessing = this.getUsernameFromInput(username);
                         // The second-factor check runs before the password change, so a failed
                         // check leaves the password untouched.
@@ -834,12 +834,12 @@ namespace SydeRio
                                 }
                                 // A result of 0 means success; any other value is the error code
                                 // shown below.
-                                res = PInvoke.NetUserChangePassword(domain1, usernameAfterProcessing.ToNormalString(),
+                                res = PInvoke.NetUserChangePassword(domain, usernameAfterProcessing.ToNormalString(),
                                     password.ToNormalString(), newPassword1.ToNormalString());
                             }
                             else
                             {
-                                res = PInvoke.NetUserChangePassword(domain1, usernameAfterProcessing.ToNormalString(),
+                                res = PInvoke.NetUserChangePassword(domain, usernameAfterProcessing.ToNormalString(),
                                     this.oldPassword.ToNormalString(), password.ToNormalString());
                             }
 
@@ -1192,7 +1192,7 @@ namespace SydeRio
                 }
             }
 
-            var result1 = "";
+            var lookedUpDomain = "";
 
             StringBuilder sb = new StringBuilder(260);
             uint nSize = 260;
@@ -1201,8 +1201,8 @@ namespace SydeRio
             // instead.
             if (PInvoke.GetComputerNameEx(PInvoke.COMPUTER_NAME_FORMAT.ComputerNameDnsDomain, sb, ref nSize))
             {
-                result1 = sb.ToString();
-                Log.Write("GetComputerNameEx with DnsDomain: " + result1);
+                lookedUpDomain = sb.ToString();
+                Log.Write("GetComputerNameEx with DnsDomain: " + lookedUpDomain);
             }
 
             IntPtr bufPtr;
@@ -1211,21 +1211,21 @@ namespace SydeRio
             {
                 PInvoke.WKSTA_INFO_100 wkSTA_INFO_100 = (PInvoke.WKSTA_INFO_100)Marshal.PtrToStructure(bufPtr, typeof(PInvoke.WKSTA_INFO_100));
                 // The computer name is used only when no DNS domain was found.
-                if (!string.IsNullOrEmpty(wkSTA_INFO_100.computer_name) && string.IsNullOrEmpty(result1))
+                if (!string.IsNullOrEmpty(wkSTA_INFO_100.computer_name) && string.IsNullOrEmpty(lookedUpDomain))
                 {
-                    result1 = wkSTA_INFO_100.computer_name;
+                    lookedUpDomain = wkSTA_INFO_100.computer_name;
                 }
                 PInvoke.NetApiBufferFree(bufPtr);
-                Log.Write("wksta_info local system lookup: " + result1);
+                Log.Write("wksta_info local system lookup: " + lookedUpDomain);
             }
 
-            Log.Write("getDomain by lookup: " + result1);
+            Log.Write("getDomain by lookup: " + lookedUpDomain);
 
-            // This value is only logged; result1 is what is returned.
-            var result2 = IPGlobalProperties.GetIPGlobalProperties().DomainName;
-            Log.Write("getDomain by IPGlobalProperties lookup: " + result2);
+            // This value is only logged; lookedUpDomain is what is returned.
+            var ipDomainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+            Log.Write("getDomain by IPGlobalProperties lookup: " + ipDomainName);
 
-            return result1;
+            return lookedUpDomain;
         }
 
         private SecureString getUsernameFromInput(SecureString username)

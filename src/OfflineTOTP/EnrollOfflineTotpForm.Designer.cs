@@ -127,7 +127,7 @@ namespace SydeRio.OfflineTOTP
             this.MinimizeBox = false;
             this.Name = "EnrollOfflineTotpForm";
             this.Text = "Enroll Offline TOTP Authenticator";
-            this.Load += new System.EventHandler(this.ChallengeForm_Load);
+            this.Load += new System.EventHandler(this.EnrollOfflineTotpForm_Load);
             ((System.ComponentModel.ISupportInitialize)(this.totpQrCode)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();

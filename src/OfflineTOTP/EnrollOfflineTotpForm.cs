@@ -74,7 +74,7 @@ namespace SydeRio.OfflineTOTP
             return result.ToString();
         }
 
-        private void ChallengeForm_Load(object sender, EventArgs e)
+        private void EnrollOfflineTotpForm_Load(object sender, EventArgs e)
         {
 
         }
